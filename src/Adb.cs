@@ -71,13 +71,64 @@ namespace LorroVel
 
         private static Process Start(string adb, string args)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(adb, args);
+            ProcessStartInfo psi = new ProcessStartInfo(adb, ForPlatform(args));
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8;
             return Process.Start(psi);
+        }
+
+        // Аргументы пишутся по правилам командной строки Windows. Mono разбирает строку по
+        // правилам оболочки (снимает одинарные кавычки), поэтому там аргументы разбираются
+        // как в Windows и передаются каждый в одинарных кавычках.
+        private static string ForPlatform(string args)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return args;
+            StringBuilder result = new StringBuilder();
+            foreach (string a in SplitWindowsArgs(args))
+            {
+                if (result.Length > 0) result.Append(' ');
+                result.Append('\'').Append(a.Replace("'", "'\\''")).Append('\'');
+            }
+            return result.ToString();
+        }
+
+        // Разбор как в CommandLineToArgvW: пробелы разделяют, "..." объединяют, 2n обратных
+        // косых перед кавычкой дают n косых, 2n+1 — n косых и саму кавычку.
+        private static List<string> SplitWindowsArgs(string args)
+        {
+            List<string> list = new List<string>();
+            StringBuilder cur = new StringBuilder();
+            bool quoted = false, any = false;
+            for (int i = 0; i < args.Length; i++)
+            {
+                char c = args[i];
+                if (c == '\\')
+                {
+                    int n = 0;
+                    while (i < args.Length && args[i] == '\\') { n++; i++; }
+                    if (i < args.Length && args[i] == '"')
+                    {
+                        cur.Append('\\', n / 2);
+                        if (n % 2 == 1) cur.Append('"');
+                        else quoted = !quoted;
+                    }
+                    else { cur.Append('\\', n); i--; }
+                    any = true;
+                }
+                else if (c == '"') { quoted = !quoted; any = true; }
+                else if ((c == ' ' || c == '\t') && !quoted)
+                {
+                    if (any) list.Add(cur.ToString());
+                    cur.Length = 0;
+                    any = false;
+                }
+                else { cur.Append(c); any = true; }
+            }
+            if (any) list.Add(cur.ToString());
+            return list;
         }
     }
 }
