@@ -165,9 +165,10 @@ namespace LorroVel
                                 if (!deviceAll.Contains(pkg) && File.Exists(Path.Combine(t.ApkFolder, pkg + ".apk")))
                                     toInstall.Add(pkg);
                             }
+                            // Удаляются только лишние приложения выбранного вида (пользовательские/системные).
                             foreach (string pkg in deviceAll)
                             {
-                                if (!tplPkgSet.Contains(pkg))
+                                if (!tplPkgSet.Contains(pkg) && (deviceSys.Contains(pkg) ? syncSysApps : syncUserApps))
                                     toUninstall.Add(pkg);
                             }
                         }
