@@ -116,5 +116,14 @@ namespace LorroVel.Tests
                 if (c is Button && c.Text == text) { ((Button)c).PerformClick(); return; }
             throw new InvalidOperationException("нет кнопки " + text);
         }
+
+        // Поле имени файла в диалоге сохранения Mono — верхний из списков ComboBox.
+        public static ComboBox FileNameBox(Form dlg)
+        {
+            ComboBox box = null;
+            foreach (Control c in dlg.Controls)
+                if (c.GetType() == typeof(ComboBox) && (box == null || c.Top < box.Top)) box = (ComboBox)c;
+            return box;
+        }
     }
 }
