@@ -24,25 +24,27 @@ namespace LorroVel
             pnl.Dock = DockStyle.Bottom;
             pnl.FlowDirection = FlowDirection.RightToLeft;
             pnl.Height = 36;
-            if (cancelText != null)
-            {
-                Button cancel = new Button();
-                cancel.Name = "btnCancel";
-                cancel.Text = cancelText;
-                cancel.AutoSize = true;
-                cancel.DialogResult = DialogResult.Cancel;
-                pnl.Controls.Add(cancel);
-                form.CancelButton = cancel;
-            }
-            Button ok = new Button();
-            ok.Name = "btnOk";
-            ok.Text = okText;
-            ok.AutoSize = true;
-            ok.DialogResult = DialogResult.OK;
-            pnl.Controls.Add(ok);
+            if (cancelText != null) form.CancelButton = AddButton(pnl, "btnCancel", cancelText, DialogResult.Cancel);
+            Button ok = AddButton(pnl, "btnOk", okText, DialogResult.OK);
             form.AcceptButton = ok;
-            if (cancelText == null) form.CancelButton = ok;
+            if (cancelText == null)
+            {
+                // Окна сведений открываются немодально: для них кнопка сама закрывает окно.
+                form.CancelButton = ok;
+                ok.Click += delegate { form.Close(); };
+            }
             form.Controls.Add(pnl);
+        }
+
+        private static Button AddButton(FlowLayoutPanel pnl, string name, string text, DialogResult result)
+        {
+            Button b = new Button();
+            b.Name = name;
+            b.Text = text;
+            b.AutoSize = true;
+            b.DialogResult = result;
+            pnl.Controls.Add(b);
+            return b;
         }
 
         // Подпись и поле ввода под ней, сверху вниз начиная с y.
@@ -72,6 +74,7 @@ namespace LorroVel
             txt.ScrollBars = ScrollBars.Both;
             txt.WordWrap = false;
             txt.Dock = DockStyle.Fill;
+            txt.TabStop = false;
             txt.Text = text;
             form.Controls.Add(txt);
             txt.BringToFront();
