@@ -50,7 +50,7 @@ namespace LorroVel.Tests
         {
             foreach (string d in new[] { "fs", "packages", "settings" }) Directory.Delete(Path.Combine(State, d), true);
             CopyDir(Path.Combine(Root, "stubs", "device", "data"), State);
-            foreach (string f in new[] { "events" }) File.Delete(Path.Combine(State, f));
+            File.Delete(Path.Combine(State, "events"));
         }
 
         private static void CopyDir(string from, string to)

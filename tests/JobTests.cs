@@ -168,15 +168,11 @@ namespace LorroVel.Tests
         public void J09_LoadsAppsWithLabelsAndIcons()
         {
             ListView lv = LoadApps();
-            Assert.Equal(new[] { "Заметки", "Погода", "Калькулятор", "Лаунчер", "Системный интерфейс" },
-                Array.ConvertAll(new List<ListViewItem>(Items(lv)).ToArray(), delegate(ListViewItem li) { return li.Text; }));
+            List<string> names = new List<string>();
+            foreach (ListViewItem li in lv.Items) names.Add(li.Text);
+            Assert.Equal(new[] { "Заметки", "Погода", "Калькулятор", "Лаунчер", "Системный интерфейс" }, names.ToArray());
             foreach (ListViewItem li in lv.Items) Assert.True(li.ImageIndex >= 0, li.Name);
             Assert.Equal("системное", lv.Items[2].SubItems[2].Text);
-        }
-
-        private static IEnumerable<ListViewItem> Items(ListView lv)
-        {
-            foreach (ListViewItem li in lv.Items) yield return li;
         }
 
         [Fact]
