@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
 
 namespace LorroVel
@@ -79,6 +81,14 @@ namespace LorroVel
             form.Controls.Add(txt);
             txt.BringToFront();
             return txt;
+        }
+
+        // Раздел списка: "Заголовок (N):", строки с отступом, пустая строка.
+        public static void AppendSection(StringBuilder sb, string title, List<string> items)
+        {
+            sb.AppendLine(title + " (" + items.Count + "):");
+            foreach (string s in items) sb.AppendLine("  " + s);
+            sb.AppendLine();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
@@ -13,11 +12,8 @@ namespace LorroVel
             DialogLayout.Setup(this, "Разрешения: " + package, 520, 400);
             FormBorderStyle = FormBorderStyle.Sizable;
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("Выданные (" + granted.Count + "):");
-            foreach (string p in granted) sb.AppendLine("  " + p);
-            sb.AppendLine();
-            sb.AppendLine("Запрошенные (" + requested.Count + "):");
-            foreach (string p in requested) sb.AppendLine("  " + p);
+            DialogLayout.AppendSection(sb, "Выданные", granted);
+            DialogLayout.AppendSection(sb, "Запрошенные", requested);
             DialogLayout.AddText(this, sb.ToString());
             DialogLayout.AddButtons(this, "Закрыть", null);
         }
