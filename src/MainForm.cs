@@ -208,13 +208,14 @@ namespace LorroVel
                 foreach (string line in lines)
                 {
                     string l = line.Trim();
-                    // A header is a token with a colon, no spaces and no "flags". A line like
-                    // "wlan0:" qualifies, while "2: wlan0: <...> flags" and "inet ..." lines do
-                    // not.
-                    if (l.IndexOf(':') > 0 && l.IndexOf(' ') < 0 && l.IndexOf("flags", StringComparison.Ordinal) < 0)
+                    // A header is either ip's numbered line "2: wlan0: <...> mtu ..." (the name may
+                    // carry "@link") or a token with a colon, no spaces and no "flags", such as
+                    // "wlan0:". "inet ..." lines are neither.
+                    Match header = Regex.Match(l, @"^\d+:\s+([^\s:@]+)[@:]");
+                    if (header.Success || (l.IndexOf(':') > 0 && l.IndexOf(' ') < 0 && l.IndexOf("flags", StringComparison.Ordinal) < 0))
                     {
-                        // interface header: "wlan0:"
-                        curIface = l.TrimEnd(':');
+                        // interface header: "2: wlan0: <...>" or "wlan0:"
+                        curIface = header.Success ? header.Groups[1].Value : l.TrimEnd(':');
                         continue;
                     }
                     Match m = Regex.Match(l, @"inet\s+(\d{1,3}(?:\.\d{1,3}){3})");

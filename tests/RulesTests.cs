@@ -128,11 +128,12 @@ namespace LorroVel.Tests
         public void DeviceIpsComeFromInterfacesWithoutLoopbackOrRepeats()
         {
             string adb = FakeAdb(
-                "\"ip addr\") printf 'inet 10.9.9.9/8\\nlo:\\n  inet 127.0.0.1/8\\nwlan0:\\n  inet 192.168.1.20/24 brd 192.168.1.255\\n' ;;\n"
+                "\"ip addr\") printf 'inet 10.9.9.9/8\\n4: rmnet_data1@rmnet_ipa0: <UP,LOWER_UP> mtu 1500\\n    inet 10.1.1.1/8 scope global rmnet_data1\\n"
+                + "lo:\\n  inet 127.0.0.1/8\\nwlan0:\\n  inet 192.168.1.20/24 brd 192.168.1.255\\n' ;;\n"
                 + "ifconfig) printf 'eth0      Link encap:Ethernet\\n  inet addr:192.168.1.20  Mask:255.255.255.0\\nrmnet_data0 Link encap:UNSPEC\\n  inet addr:10.20.30.40  Mask:255.0.0.0\\n' ;;\n"
                 + "\"dumpsys wifi\") echo 'mWifiInfo SSID: home, IP: 192.168.1.77, Link speed: 72Mbps' ;;");
             List<string[]> ips = (List<string[]>)Static("GetDeviceIps", adb, "x");
-            Assert.Equal(new[] { "192.168.1.20 wlan0", "10.20.30.40 rmnet_data0", "192.168.1.77 wifi" },
+            Assert.Equal(new[] { "10.1.1.1 rmnet_data1", "192.168.1.20 wlan0", "10.20.30.40 rmnet_data0", "192.168.1.77 wifi" },
                 ips.ConvertAll(delegate(string[] i) { return i[0] + " " + i[1]; }).ToArray());
             File.Delete(adb);
         }
