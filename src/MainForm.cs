@@ -102,10 +102,11 @@ namespace LorroVel
             // A separate local is captured by the delegate, so the logged target is fixed when the
             // check is queued.
             string capturedTarget = target;
+            // The availability check runs here, on the background thread, so the form does not
+            // wait for adb.
+            bool available = IsDeviceAvailable(adb, capturedTarget);
             BeginInvoke(new Action(delegate {
-                // Runs on the UI thread, so this availability check blocks the form while adb
-                // answers.
-                if (IsDeviceAvailable(adb, capturedTarget))
+                if (available)
                     Log("Устройство подключено: " + capturedTarget + ". Можно отключить USB-кабель.");
                 else
                     Log("Не удалось подключиться к " + capturedTarget + ".");
@@ -178,8 +179,9 @@ namespace LorroVel
             LogAsync("connect " + target + " -> " + (string.IsNullOrEmpty(conOut) ? "(выполнено)" : conOut));
             Thread.Sleep(1500);
             string capturedTarget = target;
+            bool available = IsDeviceAvailable(adb, capturedTarget);
             BeginInvoke(new Action(delegate {
-                if (IsDeviceAvailable(adb, capturedTarget))
+                if (available)
                     Log("Устройство подключено: " + capturedTarget + ". Можно отключить USB-кабель.");
                 else
                     Log("Не удалось подключиться к " + capturedTarget + ".");
