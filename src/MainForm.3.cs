@@ -537,11 +537,14 @@ namespace LorroVel
                 AppendTerm("=== Терминал подключён: " + serial + " ===" + Environment.NewLine);
 
                 // Each reader is counted before it is queued. That way the first reader to finish
-                // cannot see zero while the second is still pending.
+                // cannot see zero while the second is still pending. The process and its streams
+                // are taken here, so a stop before the readers run cannot leave them a null field.
+                Process proc = _termProc;
+                StreamReader stdout = proc.StandardOutput, stderr = proc.StandardError;
                 Interlocked.Increment(ref _termReaders);
-                ThreadPool.QueueUserWorkItem(delegate(object o) { TermReadStream(_termProc.StandardOutput); });
+                ThreadPool.QueueUserWorkItem(delegate(object o) { TermReadStream(proc, stdout); });
                 Interlocked.Increment(ref _termReaders);
-                ThreadPool.QueueUserWorkItem(delegate(object o) { TermReadStream(_termProc.StandardError); });
+                ThreadPool.QueueUserWorkItem(delegate(object o) { TermReadStream(proc, stderr); });
             }
             catch (Exception ex) { LogDev("ОШИБКА: " + ex.Message); }
         }
@@ -565,15 +568,15 @@ namespace LorroVel
                     _termProc = null;
                 }
                 _termRunning = false;
-                // The counter is reset, so readers that finish after a manual stop see a value of
-                // zero or below.
+                // The counter is reset for the next session; readers of the stopped session no
+                // longer count.
                 _termReaders = 0;
             }
             if (btnTerm != null) btnTerm.Text = "Терминал";
             AppendTerm("=== Терминал закрыт ===" + Environment.NewLine);
         }
 
-        private void TermReadStream(StreamReader reader)
+        private void TermReadStream(Process proc, StreamReader reader)
         {
             try
             {
@@ -583,12 +586,20 @@ namespace LorroVel
             catch (Exception) { }
             finally
             {
-                // Only the reader that brings the count to zero or below marks the session ended
-                // and updates the UI.
-                int left = Interlocked.Decrement(ref _termReaders);
-                if (left <= 0)
+                // Only the reader that brings its own session's count to zero marks the session
+                // ended, releases its process and updates the UI. Readers of a stopped session
+                // leave the counter and any newer session alone.
+                bool ended = false;
+                lock (_termLock)
                 {
-                    lock (_termLock) { _termRunning = false; _termProc = null; }
+                    if (_termProc == proc && Interlocked.Decrement(ref _termReaders) <= 0)
+                    {
+                        _termRunning = false; _termProc = null; ended = true;
+                        try { proc.Dispose(); } catch (Exception) { }
+                    }
+                }
+                if (ended)
+                {
                     // Reader threads run on the thread pool, so button changes are marshalled to
                     // the UI thread.
                     BeginInvoke(new Action(delegate
