@@ -45,9 +45,9 @@ namespace LorroVel
             if (string.IsNullOrEmpty(cpuModel) && hwMatch.Groups[1].Value.Trim().Length > 0)
                 cpuModel = hwMatch.Groups[1].Value.Trim();
             Match mnMatch = Regex.Match(cpuinfo, @"(?m)^model name\s*:\s*(.+)$");
-            // "model name" from cpuinfo overrides any model already found, including ro.soc.model.
-            // The Hardware line, by contrast, is used only when both props are empty.
-            if (mnMatch.Groups[1].Value.Trim().Length > 0) cpuModel = mnMatch.Groups[1].Value.Trim();
+            // "model name" from cpuinfo, like the Hardware line, is used only when no model was
+            // found before it.
+            if (string.IsNullOrEmpty(cpuModel) && mnMatch.Groups[1].Value.Trim().Length > 0) cpuModel = mnMatch.Groups[1].Value.Trim();
             if (string.IsNullOrEmpty(cpuModel)) cpuModel = "Недоступно";
 
             string cpuCoresLine = ShellSpec(adb, serial, "cat /proc/cpuinfo | grep -c processor");
@@ -402,10 +402,10 @@ namespace LorroVel
 
             string wifiMaxSpeedText = "Недоступно";
             // The substrings are tested in this order, and the first hit decides the maximum, so
-            // "ax" is checked before "ac".
+            // "ax" is checked before "ac", and the band label "802.11b/g/n" counts as 802.11n.
             if (wifiStandard.IndexOf("ax", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 2400 Мбит/с";
             else if (wifiStandard.IndexOf("ac", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 1300 Мбит/с";
-            else if (wifiStandard.IndexOf("802.11n", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 600 Мбит/с";
+            else if (wifiStandard.IndexOf("802.11n", StringComparison.OrdinalIgnoreCase) >= 0 || wifiStandard.IndexOf("/n", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 600 Мбит/с";
             else if (wifiStandard.IndexOf("802.11g", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 54 Мбит/с";
             else if (wifiStandard.IndexOf("802.11b", StringComparison.OrdinalIgnoreCase) >= 0) wifiMaxSpeedText = "до 11 Мбит/с";
 
