@@ -49,12 +49,11 @@ namespace LorroVel
                         return;
                     }
                     Bitmap bmp;
-                    using (MemoryStream ms = new MemoryStream(raw))
-                    {
-                        // The stream is disposed right after the Bitmap is made. The raw bytes are
-                        // also passed to the form separately, for saving the original PNG.
-                        bmp = new Bitmap(ms);
-                    }
+                    // A Bitmap made from a stream needs that stream for its whole life, so the
+                    // stream is left open (a MemoryStream holds nothing else to release). The raw
+                    // bytes are also passed to the form separately, for saving the original PNG.
+                    MemoryStream ms = new MemoryStream(raw);
+                    bmp = new Bitmap(ms);
                     byte[] captured = raw;
                     string capturedDeviceName = GetDeviceNameForFile(cboDev);
                     BeginInvoke((Action)delegate
@@ -405,9 +404,11 @@ namespace LorroVel
                     foreach (string pkg in pkgsToPull)
                     {
                         string capturedPkg = pkg;
+                        // The number is taken now: done is already larger when the delegate runs.
+                        int capturedNumber = done + 1;
                         BeginInvoke((Action)delegate
                         {
-                            lblTplProgress.Text = "Скачивание APK: " + capturedPkg + " (" + (done + 1) + " из " + total + ")";
+                            lblTplProgress.Text = "Скачивание APK: " + capturedPkg + " (" + capturedNumber + " из " + total + ")";
                         });
                         AppendTplData("Скачивание " + pkg + " ...");
 
