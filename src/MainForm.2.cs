@@ -126,6 +126,8 @@ namespace LorroVel
             // Set before the background load, so the list counts as loaded even if the adb calls
             // later fail.
             _appsLoaded = true;
+            // Check marks are taken before the list is cleared and put back on the reloaded list.
+            HashSet<string> checkedBefore = GetCheckedPackages();
             lstApps.Items.Clear();
             prgApps.Style = ProgressBarStyle.Marquee;
             lblProgress.Text = "Загрузка списка приложений...";
@@ -190,6 +192,7 @@ namespace LorroVel
                         // starts, so SetAppLabel sees the new list when labels arrive.
                         _appCache = items;
                         PopulateAppsList(items);
+                        foreach (ListViewItem li in lstApps.Items) if (checkedBefore.Contains(li.Name)) li.Checked = true;
                         LogApps("Найдено приложений: " + items.Count.ToString());
                     }));
 
@@ -463,9 +466,9 @@ namespace LorroVel
             int idx = Math.Min(Math.Max(rt.SelectionStart, 0), s.Length);
             if (s.Length == 0) return "";
             // Search back from idx-1 so a caret sitting right after a '\n' picks the line that
-            // starts there, not the one before; Math.Max keeps the start at 0 when the caret is at
-            // the beginning.
-            int line = s.LastIndexOf('\n', Math.Max(idx - 1, 0));
+            // starts there, not the one before; a caret at the beginning starts at 0 without a
+            // search, so a leading '\n' is not taken for the end of an earlier line.
+            int line = (idx > 0) ? s.LastIndexOf('\n', idx - 1) : -1;
             line = (line < 0) ? 0 : line + 1;
             int end = s.IndexOf('\n', idx);
             end = (end < 0) ? s.Length : end;
