@@ -23,10 +23,12 @@ namespace LorroVel
 
                 if (fb.ShowDialog(this) != DialogResult.OK)
                 {
+                    fb.Dispose();
                     return;
                 }
 
                 folder = fb.SelectedPath;
+                fb.Dispose();
                 if (folder.Length == 0)
                 {
                     return;
@@ -73,6 +75,7 @@ namespace LorroVel
             var syncForm = new TemplateSaveOptionsForm("Что синхронизировать", "Выберите, что применить к устройству из шаблона:", "Применить");
             if (syncForm.ShowDialog(this) != DialogResult.OK)
             {
+                syncForm.Dispose();
                 return;
             }
 
@@ -82,6 +85,7 @@ namespace LorroVel
             bool syncUserApps = syncForm.SaveUserApps;
             bool syncSysApps = syncForm.SaveSysApps;
             bool syncLauncher = syncForm.SaveLauncher;
+            syncForm.Dispose();
 
             txtTplData.Text = TemplateToText(t);
             LogTpl("--> Применение шаблона: " + Path.GetFileName(folder));
@@ -138,6 +142,17 @@ namespace LorroVel
                                         "Применение отменено: иначе со устройства были бы удалены ВСЕ приложения.",
                                         "Ошибка шаблона", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     LogTpl("ОТМЕНЕНО: в шаблоне пустой список приложений.");
+                                }));
+                                return;
+                            }
+
+                            // Пустой список пакетов устройства — сбой adb (на устройстве всегда есть
+                            // пакеты): иначе приложения были бы ошибочно установлены или удалены.
+                            if (deviceAll.Count == 0 || deviceSys.Count == 0)
+                            {
+                                this.BeginInvoke(new Action(delegate
+                                {
+                                    LogTpl("ОШИБКА: не удалось получить список приложений устройства. Применение отменено.");
                                 }));
                                 return;
                             }
@@ -320,7 +335,7 @@ namespace LorroVel
                                         ? " (" + toDisable.Count + " по списку шаблона, + " + extraDisabled + " не удалившихся)"
                                         : " (+ " + extraDisabled + " из не удалившихся при удалении)");
                                 ns += "\nПрименено настроек: " + settingsLines.Count;
-                                if (!string.IsNullOrEmpty(t.DefaultLauncher)) ns += "\nДомашний экран: " + t.DefaultLauncher;
+                                if (syncLauncher && !string.IsNullOrEmpty(t.DefaultLauncher)) ns += "\nДомашний экран: " + t.DefaultLauncher;
                                 MessageBox.Show(this, ns, "Применение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             });
                             if (capturedFailed.Count > 0)
