@@ -84,9 +84,9 @@ namespace LorroVel
             }
             if (cpuFreqValues.Count == 0)
             {
-                string cpuPresent = ShellSpec(adb, serial, "cat /sys/devices/system/cpu/cpu0/cpufreq/scaling_max_freq");
+                string cpuScalingFreq = ShellSpec(adb, serial, "cat /sys/devices/system/cpu/cpu0/cpufreq/scaling_max_freq");
                 long f;
-                if (long.TryParse(cpuPresent.Trim(), out f) && f > 0) cpuFreqValues.Add(f);
+                if (long.TryParse(cpuScalingFreq.Trim(), out f) && f > 0) cpuFreqValues.Add(f);
             }
 
             string cpuFreqMax = "Недоступно";
@@ -103,15 +103,15 @@ namespace LorroVel
                 List<long> uniqueFreqs = new List<long>();
                 foreach (long f in cpuFreqValues) if (!uniqueFreqs.Contains(f)) uniqueFreqs.Add(f);
                 uniqueFreqs.Sort(); uniqueFreqs.Reverse();
-                StringBuilder bdq = new StringBuilder();
+                StringBuilder breakdown = new StringBuilder();
                 foreach (long f in uniqueFreqs)
                 {
                     int cnt = 0;
                     foreach (long x in cpuFreqValues) if (x == f) cnt++;
-                    if (bdq.Length > 0) bdq.Append(" + ");
-                    bdq.Append(cnt.ToString() + "×" + FormatFreqKhz(f.ToString()));
+                    if (breakdown.Length > 0) breakdown.Append(" + ");
+                    breakdown.Append(cnt.ToString() + "×" + FormatFreqKhz(f.ToString()));
                 }
-                cpuFreqBreakdown = bdq.ToString();
+                cpuFreqBreakdown = breakdown.ToString();
             }
 
             block("Процессор",
@@ -132,19 +132,19 @@ namespace LorroVel
             block("Оперативная память", ramInfo);
 
             // === ДИСК ===
-            string storageFree = "Недоступно";
+            string storageTotal = "Недоступно";
             string storageUsed = "Недоступно";
             string sysTotal = "Недоступно";
             string sysUsed = "Недоступно";
 
-            ParseDfMount(ShellSpec(adb, serial, "df -h /data"), "/data", out storageFree, out storageUsed);
+            ParseDfMount(ShellSpec(adb, serial, "df -h /data"), "/data", out storageTotal, out storageUsed);
             // ParseDfMount signals failure by leaving the "Недоступно" text. The next form of df
             // is tried only while that text is still there, so changing the placeholder string
             // breaks this chain.
-            if (storageFree == "Недоступно")
-                ParseDfMount(ShellSpec(adb, serial, "df /data"), "/data", out storageFree, out storageUsed);
-            if (storageFree == "Недоступно")
-                ParseDfMount(ShellSpec(adb, serial, "df -h /storage/emulated/0"), "/storage/emulated/0", out storageFree, out storageUsed);
+            if (storageTotal == "Недоступно")
+                ParseDfMount(ShellSpec(adb, serial, "df /data"), "/data", out storageTotal, out storageUsed);
+            if (storageTotal == "Недоступно")
+                ParseDfMount(ShellSpec(adb, serial, "df -h /storage/emulated/0"), "/storage/emulated/0", out storageTotal, out storageUsed);
 
             ParseDfMount(ShellSpec(adb, serial, "df -h /system"), "/system", out sysTotal, out sysUsed);
 
@@ -163,7 +163,7 @@ namespace LorroVel
             string diskInfo =
                 "Встроенный накопитель: " + Environment.NewLine +
                 "  Тип: " + internalType + Environment.NewLine +
-                "  Ёмкость (раздел /data): " + storageFree + Environment.NewLine +
+                "  Ёмкость (раздел /data): " + storageTotal + Environment.NewLine +
                 "  Занято в разделе /data: " + storageUsed + Environment.NewLine +
                 "  Скорость: Недоступно" + Environment.NewLine +
                 "  Системный раздел (/system): всего " + sysTotal + ", занято " + sysUsed + Environment.NewLine;
@@ -316,16 +316,16 @@ namespace LorroVel
             // === WI-FI (ИНТЕРФЕЙСЫ) ===
             string wifiDump = "";
             bool wifiViaCmd = false;
-            string wifiTest = ShellSpec(adb, serial, "cmd wifi status 2>/dev/null");
+            string wifiStatus = ShellSpec(adb, serial, "cmd wifi status 2>/dev/null");
             // Empty output or an exception text means cmd wifi is unavailable. In that case
             // dumpsys wifi is used, then wpa_cli. Only a usable cmd result sets wifiViaCmd.
-            if (string.IsNullOrEmpty(wifiTest) || wifiTest.IndexOf("exception", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.IsNullOrEmpty(wifiStatus) || wifiStatus.IndexOf("exception", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 string wifiRaw = ShellSpec(adb, serial, "dumpsys wifi");
                 if (string.IsNullOrEmpty(wifiRaw)) wifiDump = ShellSpec(adb, serial, "wpa_cli -i wlan0 status 2>/dev/null");
                 else wifiDump = wifiRaw;
             }
-            else { wifiDump = wifiTest; wifiViaCmd = true; }
+            else { wifiDump = wifiStatus; wifiViaCmd = true; }
 
             string wifiStandard = "Недоступно", wifiCurSpeedText = "Недоступно", wifiSsid = "Недоступно";
             int wifiLinkSpeed = 0, wifiFreq = 0;
@@ -466,12 +466,12 @@ namespace LorroVel
             // device entry is tried instead.
             if (!int.TryParse(usbRaw.Trim(), out usbMbit))
             {
-                string usbVolTest = FirstLine(ShellSpec(adb, serial, "ls /sys/bus/usb/devices/ 2>/dev/null | grep '^[0-9]-[0-9]'"));
+                string usbDevice = FirstLine(ShellSpec(adb, serial, "ls /sys/bus/usb/devices/ 2>/dev/null | grep '^[0-9]-[0-9]'"));
                 // The entry name is inserted into a shell path, so only word characters, dot,
                 // colon and dash are accepted.
-                if (usbVolTest.Length > 0 && Regex.IsMatch(usbVolTest, @"^[\w.:-]+$"))
+                if (usbDevice.Length > 0 && Regex.IsMatch(usbDevice, @"^[\w.:-]+$"))
                 {
-                    usbRaw = ShellSpec(adb, serial, "cat /sys/bus/usb/devices/" + usbVolTest + "/speed");
+                    usbRaw = ShellSpec(adb, serial, "cat /sys/bus/usb/devices/" + usbDevice + "/speed");
                     int.TryParse(usbRaw.Trim(), out usbMbit);
                 }
             }
