@@ -170,8 +170,8 @@ namespace LorroVel
                                 var keep = new List<string>();
                                 foreach (KeyValuePair<string, string> kv in t.PackagePaths) { if (deviceSys.Contains(kv.Key)) keep.Add(kv.Key); }
                                 var drop = new List<string>();
-                                foreach (string shortName in t.PackagePaths.Keys) { if (!keep.Contains(shortName)) drop.Add(shortName); }
-                                foreach (string shortName in drop) { t.PackagePaths.Remove(shortName); }
+                                foreach (string pkg in t.PackagePaths.Keys) { if (!keep.Contains(pkg)) drop.Add(pkg); }
+                                foreach (string pkg in drop) { t.PackagePaths.Remove(pkg); }
                             }
 
                             var tplPkgSet = new HashSet<string>(t.Packages, StringComparer.OrdinalIgnoreCase);
@@ -325,18 +325,18 @@ namespace LorroVel
                             int remFull = removedFull, remUser = removedForUser;
                             Action<int> showResult = new Action<int>(delegate(int extraDisabled)
                             {
-                                string ns = "Шаблон применён.";
-                                ns += "\n\nУстановлено: " + toInstall.Count;
-                                if (remFull > 0) ns += "\nУдалено полностью: " + remFull;
-                                if (remUser > 0) ns += "\nУдалено для пользователя 0: " + remUser;
-                                ns += "\nОтключено: " + toDisable.Count;
+                                string message = "Шаблон применён.";
+                                message += "\n\nУстановлено: " + toInstall.Count;
+                                if (remFull > 0) message += "\nУдалено полностью: " + remFull;
+                                if (remUser > 0) message += "\nУдалено для пользователя 0: " + remUser;
+                                message += "\nОтключено: " + toDisable.Count;
                                 if (extraDisabled > 0)
-                                    ns += (extraDisabled < capturedFailed.Count
+                                    message += (extraDisabled < capturedFailed.Count
                                         ? " (" + toDisable.Count + " по списку шаблона, + " + extraDisabled + " не удалившихся)"
                                         : " (+ " + extraDisabled + " из не удалившихся при удалении)");
-                                ns += "\nПрименено настроек: " + settingsLines.Count;
-                                if (syncLauncher && !string.IsNullOrEmpty(t.DefaultLauncher)) ns += "\nДомашний экран: " + t.DefaultLauncher;
-                                MessageBox.Show(this, ns, "Применение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                message += "\nПрименено настроек: " + settingsLines.Count;
+                                if (syncLauncher && !string.IsNullOrEmpty(t.DefaultLauncher)) message += "\nДомашний экран: " + t.DefaultLauncher;
+                                MessageBox.Show(this, message, "Применение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             });
                             if (capturedFailed.Count > 0)
                             {
@@ -578,7 +578,7 @@ namespace LorroVel
                 return output;
             };
 
-            Func<string, int, string> RunLocal = delegate(string args, int timeoutMs)
+            Func<string, int, string> RunWithTimeout = delegate(string args, int timeoutMs)
             {
                 string output = RunDeviceCmd(adb, serial, args, timeoutMs);
                 done++;
@@ -599,24 +599,24 @@ namespace LorroVel
 
             sb.AppendLine();
             sb.AppendLine("=== СИСТЕМНЫЕ НАСТРОЙКИ (global) ===");
-            sb.AppendLine(RunLocal("shell settings list global", 60000));
+            sb.AppendLine(RunWithTimeout("shell settings list global", 60000));
 
             sb.AppendLine();
             sb.AppendLine("=== СИСТЕМНЫЕ НАСТРОЙКИ (secure) ===");
-            sb.AppendLine(RunLocal("shell settings list secure", 60000));
+            sb.AppendLine(RunWithTimeout("shell settings list secure", 60000));
 
             sb.AppendLine();
             sb.AppendLine("=== СИСТЕМНЫЕ НАСТРОЙКИ (system) ===");
-            sb.AppendLine(RunLocal("shell settings list system", 60000));
+            sb.AppendLine(RunWithTimeout("shell settings list system", 60000));
 
             sb.AppendLine();
             sb.AppendLine("=== УСТАНОВЛЕННЫЕ ПРИЛОЖЕНИЯ ===");
-            sb.AppendLine(RunLocal("shell pm list packages -f", 60000));
+            sb.AppendLine(RunWithTimeout("shell pm list packages -f", 60000));
 
             sb.AppendLine();
             sb.AppendLine("=== ЛАУНЧЕР ===");
             AppendKv(sb, "Домашний экран (по умолчанию)", Run("shell cmd package resolve-activity --brief -a android.intent.action.MAIN -c android.intent.category.HOME"));
-            sb.AppendLine(RunLocal("shell dumpsys launcher", 30000));
+            sb.AppendLine(RunWithTimeout("shell dumpsys launcher", 30000));
 
             return sb.ToString();
         }
