@@ -99,17 +99,14 @@ namespace LorroVel
             string conOut = Adb.Run(adb, "connect " + target);
             LogAsync("connect " + target + " -> " + (string.IsNullOrEmpty(conOut) ? "(выполнено)" : conOut));
             Thread.Sleep(1500);
-            // A separate local is captured by the delegate, so the logged target is fixed when the
-            // check is queued.
-            string capturedTarget = target;
             // The availability check runs here, on the background thread, so the form does not
             // wait for adb.
-            bool available = IsDeviceAvailable(adb, capturedTarget);
+            bool available = IsDeviceAvailable(adb, target);
             BeginInvoke(new Action(delegate {
                 if (available)
-                    Log("Устройство подключено: " + capturedTarget + ". Можно отключить USB-кабель.");
+                    Log("Устройство подключено: " + target + ". Можно отключить USB-кабель.");
                 else
-                    Log("Не удалось подключиться к " + capturedTarget + ".");
+                    Log("Не удалось подключиться к " + target + ".");
                 BtnDevices_Click(this, EventArgs.Empty);
             }));
         }
@@ -178,13 +175,12 @@ namespace LorroVel
             string conOut = Adb.Run(adb, "connect " + target, 15000);
             LogAsync("connect " + target + " -> " + (string.IsNullOrEmpty(conOut) ? "(выполнено)" : conOut));
             Thread.Sleep(1500);
-            string capturedTarget = target;
-            bool available = IsDeviceAvailable(adb, capturedTarget);
+            bool available = IsDeviceAvailable(adb, target);
             BeginInvoke(new Action(delegate {
                 if (available)
-                    Log("Устройство подключено: " + capturedTarget + ". Можно отключить USB-кабель.");
+                    Log("Устройство подключено: " + target + ". Можно отключить USB-кабель.");
                 else
-                    Log("Не удалось подключиться к " + capturedTarget + ".");
+                    Log("Не удалось подключиться к " + target + ".");
                 BtnDevices_Click(this, EventArgs.Empty);
             }));
         }
@@ -400,16 +396,15 @@ namespace LorroVel
                 // adb.
                 string devState = GetDeviceState(adb, target);
                 string capturedState = devState.Length > 0 ? devState : "недоступно";
-                string capturedTarget = target;
                 BeginInvoke(new Action(delegate {
                     if (ok)
                     {
-                        Log("Устройство подключено: " + capturedTarget);
+                        Log("Устройство подключено: " + target);
                         BtnDevices_Click(this, EventArgs.Empty);
                     }
                     else
                     {
-                        Log("Не удалось подключиться к " + capturedTarget + ". Состояние: " + capturedState
+                        Log("Не удалось подключиться к " + target + ". Состояние: " + capturedState
                              + ". Проверьте, что включена беспроводная отладка и IP/порт указаны верно.");
                     }
                 }));
@@ -658,10 +653,9 @@ namespace LorroVel
                     int total = devices.Count;
                     for (int i = 0; i < total; i++)
                     {
-                        int idx = i;
                         // Serials come from the device lines in order, so every later array is
                         // indexed by the same position.
-                        serials.Add(Adb.DeviceSerial(devices[idx]));
+                        serials.Add(Adb.DeviceSerial(devices[i]));
                     }
 
                     // Step 2: get model names in PARALLEL with hard timeout
@@ -949,19 +943,16 @@ namespace LorroVel
                             }
                         }
                     }
-                    string capturedPackage = app.Package;
-                    List<string> capturedGranted = granted;
-                    List<string> capturedRequested = requested;
                     BeginInvoke(new Action(delegate
                     {
-                        // Lists are captured before the UI callback. The window is modeless and
-                        // owned by the main form, so several can be open at once.
-                        PermissionsForm frm = new PermissionsForm(capturedPackage, capturedGranted, capturedRequested);
+                        // The window is modeless and owned by the main form, so several can be
+                        // open at once.
+                        PermissionsForm frm = new PermissionsForm(app.Package, granted, requested);
                         // Non-modal: open a NEW window, do not block the main form.
                         frm.StartPosition = FormStartPosition.Manual;
                         frm.Location = CenterOverMain(frm);
                         frm.Show(this);
-                        LogApps("Разрешения " + capturedPackage + ": выдано " + capturedGranted.Count);
+                        LogApps("Разрешения " + app.Package + ": выдано " + granted.Count);
                     }));
                 }
                 catch (Exception ex) { BeginInvoke(new Action(delegate { LogApps("ОШИБКА: " + ex.Message); })); }
