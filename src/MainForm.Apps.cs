@@ -81,23 +81,16 @@ namespace LorroVel
                         }
                     }
 
-                    // Copies passed into the UI delegate so it gets the values found in this run.
-                    string capturedLabel = label;
-                    string capturedVersion = version;
-                    string capturedDesc = desc;
-                    Bitmap capturedIcon = bmp;
-                    Bitmap capturedIcon16 = small;
-
                     BeginInvoke(new Action(delegate
                     {
                         try
                         {
                             // Both the list row and the cache are refreshed with what this pull
                             // found, as a side effect of opening the info window.
-                            if (capturedLabel != null) SetAppLabel(app.Package, capturedLabel);
-                            if (capturedIcon16 != null) SetAppIcon(app.Package, capturedIcon16);
+                            if (label != null) SetAppLabel(app.Package, label);
+                            if (small != null) SetAppIcon(app.Package, small);
 
-                            var infoForm = new AppInfoForm(app, capturedLabel, capturedVersion, capturedDesc, capturedIcon);
+                            var infoForm = new AppInfoForm(app, label, version, desc, bmp);
                             infoForm.StartPosition = FormStartPosition.Manual;
                             infoForm.Location = CenterOverMain(infoForm);
                             infoForm.Show(this);
@@ -285,7 +278,7 @@ namespace LorroVel
                             {
                                 // done is counted under the same lock as index, so exactly one
                                 // worker sees done == total and posts the completion message once.
-                                i = done; done++;
+                                done++;
                                 UpdateProgress(done, total);
                                 if (done == total)
                                 {
