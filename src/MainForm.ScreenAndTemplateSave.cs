@@ -54,11 +54,10 @@ namespace LorroVel
                     // bytes are also passed to the form separately, for saving the original PNG.
                     MemoryStream ms = new MemoryStream(raw);
                     bmp = new Bitmap(ms);
-                    byte[] captured = raw;
                     string capturedDeviceName = GetDeviceNameForFile(cboDev);
                     BeginInvoke((Action)delegate
                     {
-                        ScreenshotForm sf = new ScreenshotForm(bmp, captured, capturedDeviceName);
+                        ScreenshotForm sf = new ScreenshotForm(bmp, raw, capturedDeviceName);
                         sf.StartPosition = FormStartPosition.Manual;
                         sf.Location = CenterOverMain(sf);
                         sf.Show(this);
@@ -148,8 +147,7 @@ namespace LorroVel
             }
 
             // извлечение из архивов в tools (поиск scrcpy.exe внутри zip)
-            string extracted = TryExtractScrcpy(tools);
-            return extracted;
+            return TryExtractScrcpy(tools);
         }
 
         /// <summary>
@@ -387,12 +385,11 @@ namespace LorroVel
                     // the APK folder stays empty.
                     if (pkgsToPull.Count == 0)
                     {
-                        string capturedFolder0 = deviceFolder;
                         BeginInvoke((Action)delegate
                         {
                             lblTplProgress.Text = "Готово (APK не выбраны)";
-                            LogTpl("Шаблон сохранён (без APK): " + capturedFolder0);
-                            MessageBox.Show(this, "Шаблон сохранён (без APK).\n\nПапка: " + capturedFolder0,
+                            LogTpl("Шаблон сохранён (без APK): " + deviceFolder);
+                            MessageBox.Show(this, "Шаблон сохранён (без APK).\n\nПапка: " + deviceFolder,
                                 "Сохранение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         });
                         return;
@@ -403,12 +400,11 @@ namespace LorroVel
                     int done = 0;
                     foreach (string pkg in pkgsToPull)
                     {
-                        string capturedPkg = pkg;
                         // The number is taken now: done is already larger when the delegate runs.
                         int capturedNumber = done + 1;
                         BeginInvoke((Action)delegate
                         {
-                            lblTplProgress.Text = "Скачивание APK: " + capturedPkg + " (" + capturedNumber + " из " + total + ")";
+                            lblTplProgress.Text = "Скачивание APK: " + pkg + " (" + capturedNumber + " из " + total + ")";
                         });
                         AppendTplData("Скачивание " + pkg + " ...");
 
@@ -435,24 +431,20 @@ namespace LorroVel
                         AppendTplData(pkg + ": " + (pulled ? "OK" : "ОШИБКА"));
                         if (!pulled)
                         {
-                            string captured = pkg;
-                            BeginInvoke((Action)delegate { LogTpl("Не удалось сохранить APK: " + captured); });
+                            BeginInvoke((Action)delegate { LogTpl("Не удалось сохранить APK: " + pkg); });
                         }
                         done++;
                         UpdateTplProgress(done, total);
                     }
 
-                    string capturedFolder = deviceFolder;
-                    int capturedDone = done;
-                    int capturedTotal = total;
                     BeginInvoke((Action)delegate
                     {
-                        txtTplData.AppendText(Environment.NewLine + "Готово. Скачано APK: " + capturedDone + " из " + capturedTotal);
+                        txtTplData.AppendText(Environment.NewLine + "Готово. Скачано APK: " + done + " из " + total);
                         lblTplProgress.Text = "Готово";
-                        LogTpl("Шаблон сохранён: " + capturedFolder + " (APK: " + apkFolder + ")");
+                        LogTpl("Шаблон сохранён: " + deviceFolder + " (APK: " + apkFolder + ")");
                         MessageBox.Show(this,
-                            "Шаблон сохранён.\n\nПапка: " + capturedFolder
-                            + "\nAPK приложений: " + capturedDone + " из " + capturedTotal
+                            "Шаблон сохранён.\n\nПапка: " + deviceFolder
+                            + "\nAPK приложений: " + done + " из " + total
                             + "\nПапка с APK: " + apkFolder,
                             "Сохранение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     });
