@@ -104,15 +104,14 @@ namespace LorroVel
                         // "0 пакетов" для выключенного/не авторизованного устройства.
                         if (!IsDeviceAvailable(adb, serial))
                         {
-                            string capturedSerial = serial;
                             this.BeginInvoke(new Action(delegate
                             {
                                 lblTplProgress.Text = "Устройство недоступно";
                                 MessageBox.Show(this,
-                                    "Устройство '" + capturedSerial + "' не подключено или не авторизовано.\n" +
+                                    "Устройство '" + serial + "' не подключено или не авторизовано.\n" +
                                     "Подключите устройство и нажмите \"Обновить устройства\", затем повторите применение шаблона.",
                                     "Устройство недоступно", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                                LogTpl("Устройство недоступно: " + capturedSerial);
+                                LogTpl("Устройство недоступно: " + serial);
                             }));
                             return;
                         }
@@ -233,7 +232,7 @@ namespace LorroVel
                         int doneSteps = 0;
 
                         // 1) Установка недостающих приложений
-                        foreach (string pkg in (toInstall))
+                        foreach (string pkg in toInstall)
                         {
                             string apk = Path.Combine(t.ApkFolder, pkg + ".apk");
                             string output = RunDeviceCmd(adb, serial, "install -r \"" + apk + "\"", 300000);
@@ -245,7 +244,7 @@ namespace LorroVel
                         // 2) Удаление лишних приложений
                         // Системные приложения удаляются только для пользователя 0, остальные — полностью.
                         // Не удалившиеся собираются в отдельный список.
-                        foreach (string pkg in (toUninstall))
+                        foreach (string pkg in toUninstall)
                         {
                             bool isSys = deviceSys.Contains(pkg);
                             string cmd = isSys ? "shell pm uninstall --user 0 " + pkg : "uninstall " + pkg;
@@ -263,7 +262,7 @@ namespace LorroVel
 
                         // 2.5) Отключаем приложения, которые отключены в шаблоне
                         // и установлены на устройстве.
-                        foreach (string pkg in (toDisable))
+                        foreach (string pkg in toDisable)
                         {
                             string disableOut = RunDeviceCmd(adb, serial, "shell pm disable-user --user 0 " + pkg, 60000);
                             string stopOut = RunDeviceCmd(adb, serial, "shell am force-stop " + pkg, 30000);
@@ -306,7 +305,7 @@ namespace LorroVel
                         }
 
                         // 4) Системные настройки
-                        foreach (string[] item in (settingsLines))
+                        foreach (string[] item in settingsLines)
                         {
                             RunDeviceCmd(adb, serial, "shell settings put " + item[0] + " " + item[1] + " " + QuoteDeviceArg(item[2]), 30000);
                             sb.AppendLine("Настройка " + item[0] + "." + item[1] + " = " + item[2]);
@@ -317,32 +316,30 @@ namespace LorroVel
                         sb.AppendLine("Готово. Установлено: " + toInstall.Count + ", удалено полностью: " + removedFull + ", удалено для пользователя 0: " + removedForUser + (failedUninstall.Count > 0 ? ", не удалилось: " + failedUninstall.Count : "") + ", отключено: " + toDisable.Count + ", применено настроек: " + settingsLines.Count);
 
                         string captured = sb.ToString();
-                        var capturedFailed = failedUninstall;
                         this.BeginInvoke(new Action(delegate
                         {
                             txtTplData.AppendText(Environment.NewLine + Environment.NewLine + "=== РЕЗУЛЬТАТ ПРИМЕНЕНИЯ ===" + Environment.NewLine + captured);
                             LogTpl("Шаблон применён.");
-                            int remFull = removedFull, remUser = removedForUser;
                             Action<int> showResult = new Action<int>(delegate(int extraDisabled)
                             {
                                 string message = "Шаблон применён.";
                                 message += "\n\nУстановлено: " + toInstall.Count;
-                                if (remFull > 0) message += "\nУдалено полностью: " + remFull;
-                                if (remUser > 0) message += "\nУдалено для пользователя 0: " + remUser;
+                                if (removedFull > 0) message += "\nУдалено полностью: " + removedFull;
+                                if (removedForUser > 0) message += "\nУдалено для пользователя 0: " + removedForUser;
                                 message += "\nОтключено: " + toDisable.Count;
                                 if (extraDisabled > 0)
-                                    message += (extraDisabled < capturedFailed.Count
+                                    message += (extraDisabled < failedUninstall.Count
                                         ? " (" + toDisable.Count + " по списку шаблона, + " + extraDisabled + " не удалившихся)"
                                         : " (+ " + extraDisabled + " из не удалившихся при удалении)");
                                 message += "\nПрименено настроек: " + settingsLines.Count;
                                 if (syncLauncher && !string.IsNullOrEmpty(t.DefaultLauncher)) message += "\nДомашний экран: " + t.DefaultLauncher;
                                 MessageBox.Show(this, message, "Применение завершено", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             });
-                            if (capturedFailed.Count > 0)
+                            if (failedUninstall.Count > 0)
                             {
-                                OfferDisableAppsTpl(capturedFailed, serial, new Action<bool>(delegate(bool agreed)
+                                OfferDisableAppsTpl(failedUninstall, serial, new Action<bool>(delegate(bool agreed)
                                 {
-                                    showResult(agreed ? capturedFailed.Count : 0);
+                                    showResult(agreed ? failedUninstall.Count : 0);
                                 }));
                             }
                             else showResult(0);
@@ -648,8 +645,7 @@ namespace LorroVel
 
         private static string CleanSavedValueFirstLine(string value)
         {
-            string t = CleanSavedValue(value);
-            return FirstLine(t);
+            return FirstLine(CleanSavedValue(value));
         }
 
         /// <summary>Перезапускает текущий лаунчер, чтобы обновить меню домашнего экрана.</summary>
@@ -688,8 +684,7 @@ namespace LorroVel
             if (display.Length == 0) display = "device";
             // замена знаков, которые неудобны в именах файлов
             display = display.Replace(' ', '_');
-            var invalid = Path.GetInvalidFileNameChars();
-            foreach (char c in invalid) display = display.Replace(c.ToString(), "_");
+            foreach (char c in Path.GetInvalidFileNameChars()) display = display.Replace(c.ToString(), "_");
             return display.Length == 0 ? "device" : display;
         }
 
