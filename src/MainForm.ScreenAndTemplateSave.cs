@@ -54,10 +54,10 @@ namespace LorroVel
                     // bytes are also passed to the form separately, for saving the original PNG.
                     MemoryStream ms = new MemoryStream(raw);
                     bmp = new Bitmap(ms);
-                    string capturedDeviceName = GetDeviceNameForFile(cboDev);
+                    string deviceName = GetDeviceNameForFile(cboDev);
                     BeginInvoke((Action)delegate
                     {
-                        ScreenshotForm sf = new ScreenshotForm(bmp, raw, capturedDeviceName);
+                        ScreenshotForm sf = new ScreenshotForm(bmp, raw, deviceName);
                         sf.StartPosition = FormStartPosition.Manual;
                         sf.Location = CenterOverMain(sf);
                         sf.Show(this);
@@ -401,10 +401,10 @@ namespace LorroVel
                     foreach (string pkg in pkgsToPull)
                     {
                         // The number is taken now: done is already larger when the delegate runs.
-                        int capturedNumber = done + 1;
+                        int number = done + 1;
                         BeginInvoke((Action)delegate
                         {
-                            lblTplProgress.Text = "Скачивание APK: " + pkg + " (" + capturedNumber + " из " + total + ")";
+                            lblTplProgress.Text = "Скачивание APK: " + pkg + " (" + number + " из " + total + ")";
                         });
                         AppendTplData("Скачивание " + pkg + " ...");
 

@@ -133,11 +133,11 @@ namespace LorroVel
                             // будут удалены ВСЕ приложения, поэтому применение отменяется.
                             if (t.Packages.Count == 0)
                             {
-                                string capturedFolderName = Path.GetFileName(folder);
+                                string folderName = Path.GetFileName(folder);
                                 this.BeginInvoke(new Action(delegate
                                 {
                                     MessageBox.Show(this,
-                                        "Шаблон '" + capturedFolderName + "' не содержит списка приложений.\n" +
+                                        "Шаблон '" + folderName + "' не содержит списка приложений.\n" +
                                         "Применение отменено: иначе со устройства были бы удалены ВСЕ приложения.",
                                         "Ошибка шаблона", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     LogTpl("ОТМЕНЕНО: в шаблоне пустой список приложений.");
@@ -315,10 +315,10 @@ namespace LorroVel
 
                         sb.AppendLine("Готово. Установлено: " + toInstall.Count + ", удалено полностью: " + removedFull + ", удалено для пользователя 0: " + removedForUser + (failedUninstall.Count > 0 ? ", не удалилось: " + failedUninstall.Count : "") + ", отключено: " + toDisable.Count + ", применено настроек: " + settingsLines.Count);
 
-                        string captured = sb.ToString();
+                        string resultText = sb.ToString();
                         this.BeginInvoke(new Action(delegate
                         {
-                            txtTplData.AppendText(Environment.NewLine + Environment.NewLine + "=== РЕЗУЛЬТАТ ПРИМЕНЕНИЯ ===" + Environment.NewLine + captured);
+                            txtTplData.AppendText(Environment.NewLine + Environment.NewLine + "=== РЕЗУЛЬТАТ ПРИМЕНЕНИЯ ===" + Environment.NewLine + resultText);
                             LogTpl("Шаблон применён.");
                             Action<int> showResult = new Action<int>(delegate(int extraDisabled)
                             {

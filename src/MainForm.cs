@@ -395,7 +395,7 @@ namespace LorroVel
                 // Queried on this background thread so the final UI callback does not block on
                 // adb.
                 string devState = GetDeviceState(adb, target);
-                string capturedState = devState.Length > 0 ? devState : "недоступно";
+                string stateText = devState.Length > 0 ? devState : "недоступно";
                 BeginInvoke(new Action(delegate {
                     if (ok)
                     {
@@ -404,7 +404,7 @@ namespace LorroVel
                     }
                     else
                     {
-                        Log("Не удалось подключиться к " + target + ". Состояние: " + capturedState
+                        Log("Не удалось подключиться к " + target + ". Состояние: " + stateText
                              + ". Проверьте, что включена беспроводная отладка и IP/порт указаны верно.");
                     }
                 }));
@@ -452,13 +452,13 @@ namespace LorroVel
                         report.AppendLine("Команда: " + echo);
                         report.AppendLine("Соединение: работает");
                     }
-                    string captured = report.ToString();
+                    string reportText = report.ToString();
                     BeginInvoke(new Action(delegate
                     {
-                        txtLog.AppendText(Environment.NewLine + captured);
+                        txtLog.AppendText(Environment.NewLine + reportText);
                         txtLog.SelectionStart = txtLog.TextLength;
                         txtLog.ScrollToCaret();
-                        MessageBox.Show(this, captured, "Тест соединения", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(this, reportText, "Тест соединения", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }));
                 }
                 catch (Exception ex)
